@@ -8,4 +8,4 @@ public sealed record CommandResult(
     int ExitStatus,
     string StdOut,
     string StdErr,
-    string? Error);
+    string? Error = null);

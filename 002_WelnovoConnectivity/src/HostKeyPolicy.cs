@@ -2,6 +2,11 @@ using Welnovo.Core.Model;
 
 namespace Welnovo.Connectivity
 {
+    public enum HostKeyClassification { Unknown, KnownMatch, Mismatch }
+
+    /// <summary>The user's answer to a host-key prompt; Reject refuses the connection.</summary>
+    public enum HostKeyPromptResult { Reject, TrustOnce, TrustAndRemember }
+
     /// <summary>Describes a host key presented during connect.</summary>
     public sealed class HostKeyPrompt
     {
