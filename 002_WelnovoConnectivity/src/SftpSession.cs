@@ -331,7 +331,8 @@ public sealed class SftpSession : IFileTransferSession
         Task.Run(() =>
         {
             EnsureConnected();
-            _client!.ChangePermissions(path, mode);
+            // SSH.NET reads the mode as octal digits, e.g. 0x1ED (rwxr-xr-x) -> 755.
+            _client!.ChangePermissions(path, Convert.ToInt16(Convert.ToString(mode, 8)));
         }, ct);
 
     private void EnsureConnected()
