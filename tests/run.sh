@@ -4,7 +4,7 @@
 # `dotnet test` and stops them again.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-need="openssh-client openssh-server dbus gnome-keyring libsecret-tools python3-pyftpdlib"
+need="openssh-client openssh-server dbus gnome-keyring libsecret-tools python3-pyftpdlib libfontconfig1"
 missing=""
 for p in $need; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then

@@ -195,7 +195,7 @@ public partial class PropertiesDialog : Window
         catch { return ("—", "—"); }
     }
 
-    private static string FormatSize(long bytes)
+    internal static string FormatSize(long bytes)
     {
         if (bytes < 1024) return $"{bytes} B";
         if (bytes < 1024 * 1024) return $"{bytes / 1024.0:F1} KB";

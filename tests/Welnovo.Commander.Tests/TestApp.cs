@@ -1,0 +1,58 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Welnovo.Commander;
+using Welnovo.Commander.Tests;
+using Welnovo.Commander.Views;
+using Welnovo.UI.Services;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
+
+namespace Welnovo.Commander.Tests;
+
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // The state file and the panes' default folder live under a temp HOME.
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("welnovo-home").FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+
+    /// <summary>A fresh Commander window, alone and (unless kept) without the last run's state.</summary>
+    public static CommanderWindow Open(string? startPath, bool keepState = false)
+    {
+        foreach (var open in WindowManager.Open.ToList()) open.Close();
+        if (!keepState) File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Welnovo", "commander-state.json"));
+        CommanderWindow.StartPath = startPath;
+        var window = new CommanderWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    /// <summary>A temp folder: a/x.txt, a/deep/y.txt, b/, c.txt, .dot</summary>
+    public static string Tree()
+    {
+        var root = Directory.CreateTempSubdirectory("welnovo-pane").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "a", "deep"));
+        Directory.CreateDirectory(Path.Combine(root, "b"));
+        File.WriteAllText(Path.Combine(root, "a", "x.txt"), "x");
+        File.WriteAllText(Path.Combine(root, "a", "deep", "y.txt"), "yy");
+        File.WriteAllText(Path.Combine(root, "c.txt"), "ccc");
+        File.WriteAllText(Path.Combine(root, ".dot"), "");
+        return root;
+    }
+
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 400 && !condition(); i++)
+        {
+            await Task.Delay(25);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(condition());
+    }
+}
