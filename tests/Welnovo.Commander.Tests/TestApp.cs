@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Welnovo.Commander;
+using Welnovo.Commander.Services;
 using Welnovo.Commander.Tests;
 using Welnovo.Commander.Views;
 using Welnovo.UI.Services;
@@ -25,7 +26,7 @@ public static class TestApp
     public static CommanderWindow Open(string? startPath, bool keepState = false)
     {
         foreach (var open in WindowManager.Open.ToList()) open.Close();
-        if (!keepState) File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Welnovo", "commander-state.json"));
+        if (!keepState && File.Exists(CommanderState.FilePath)) File.Delete(CommanderState.FilePath);
         CommanderWindow.StartPath = startPath;
         var window = new CommanderWindow();
         window.Show();

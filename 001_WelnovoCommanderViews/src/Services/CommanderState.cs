@@ -13,10 +13,11 @@ public sealed class CommanderState
     public PaneState Left { get; set; } = new();
     public PaneState Right { get; set; } = new();
 
-    internal static string Folder =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Welnovo");
+    // DoNotVerify: the folder may not exist yet on a fresh account; Save creates it.
+    internal static string Folder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Welnovo");
 
-    private static string FilePath => Path.Combine(Folder, "commander-state.json");
+    internal static string FilePath => Path.Combine(Folder, "commander-state.json");
 
     /// <summary>Null on first run, and when the file can't be read.</summary>
     public static CommanderState? Load()

@@ -28,5 +28,8 @@ public static class MacBookmarkStore
         File.WriteAllText(FilePath, JsonSerializer.Serialize(bookmarks));
     }
 
-    public static void Clear() => File.Delete(FilePath);
+    public static void Clear()
+    {
+        if (File.Exists(FilePath)) File.Delete(FilePath);
+    }
 }
