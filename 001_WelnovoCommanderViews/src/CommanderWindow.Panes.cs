@@ -94,6 +94,10 @@ public partial class CommanderWindow {
             case Key.Back: GoUp(); break;
             case Key.F5 when mods == KeyModifiers.None: Transfer(move: false); break;
             case Key.F6 when mods == KeyModifiers.None: Transfer(move: true); break;
+            case Key.F6 when mods == KeyModifiers.Shift: _ = Rename(); break;
+            case Key.F5 when mods == KeyModifiers.Alt: _ = Pack(); break;
+            case Key.F9 when mods == KeyModifiers.Alt: Extract(); break;
+            case Key.Enter when mods == KeyModifiers.Alt: _ = ShowProperties(); break;
             case Key.R when mods == KeyModifiers.Control: RefreshBoth(); break;
             case Key.H when mods == KeyModifiers.Control: ToggleHiddenActive(); break;
             case Key.F2 when mods == KeyModifiers.Control: ActiveVm.ViewMode = PaneViewMode.Details; break;
@@ -215,26 +219,77 @@ public partial class CommanderWindow {
         ShowHidden = vm.ShowHidden,
     };
 
-    async Task<bool> Confirm(string message, string okText) {
+    Task<bool> Confirm(string message, string okText) => Ask(message, okText, null);
+
+    // A small modal: the message, an optional input box, Cancel and the OK button.
+    async Task<bool> Ask(string message, string okText, TextBox? input) {
         var ok = new Button { Content = okText, IsDefault = true, Classes = { "accent" } };
         var cancel = new Button { Content = "Cancel", IsCancel = true, Classes = { "ghost" } };
+        var body = new StackPanel { Margin = new Thickness(20), Spacing = 16 };
+        body.Children.Add(new TextBlock { Text = message, MaxWidth = 380, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        if (input is not null) body.Children.Add(input);
+        body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { cancel, ok } });
         var dialog = new Window {
             Title = AppTitle,
             SizeToContent = SizeToContent.WidthAndHeight,
             CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Content = new StackPanel {
-                Margin = new Thickness(20),
-                Spacing = 16,
-                Children = {
-                    new TextBlock { Text = message, MaxWidth = 380, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
-                    new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { cancel, ok } },
-                },
-            },
+            Content = body,
         };
+        dialog.Opened += (_, _) => { input?.Focus(); input?.SelectAll(); };
         ok.Click += (_, _) => dialog.Close(true);
         cancel.Click += (_, _) => dialog.Close(false);
         return await dialog.ShowDialog<bool>(this);
+    }
+
+    // ---- rename, pack, extract, properties of the active pane's selection ----
+
+    async void OnRename(object? s, RoutedEventArgs e) => await Rename();
+    async void OnPack(object? s, RoutedEventArgs e) => await Pack();
+    void OnExtract(object? s, RoutedEventArgs e) => Extract();
+
+    async Task Rename() {
+        var vm = ActiveVm;
+        if (vm.SelectedEntry is not { IsParent: false } entry) return;
+        var box = new TextBox { Text = entry.Name, MinWidth = 320 };
+        if (!await Ask($"Rename {entry.Name} to:", "Rename", box)) return;
+        var name = box.Text?.Trim();
+        if (string.IsNullOrEmpty(name) || name == entry.Name) return;
+        var target = Path.Combine(vm.CurrentPath, name);
+        await Enqueue($"Rename {entry.Name} to {name}", (_, _) => Task.Run(() => {
+            if (entry.IsDirectory) Directory.Move(entry.FullPath, target);
+            else File.Move(entry.FullPath, target);
+        }));
+        vm.SelectedEntry = vm.Entries.FirstOrDefault(x => x.Name == name) ?? vm.SelectedEntry;
+    }
+
+    async Task Pack() {
+        var items = ActiveSelection();
+        if (items.Count == 0) return;
+        var source = ActiveVm.CurrentPath;
+        var suggested = items.Count == 1 ? items[0].Name : Path.GetFileName(source.TrimEnd(Path.DirectorySeparatorChar));
+        if (await new PackDialog(suggested).ShowDialog<PackResult?>(this) is not { } result) return;
+        var archive = Path.Combine(OtherVm.CurrentPath, result.FileName);
+        var names = items.Select(x => x.Name).ToList();
+        await Enqueue("Pack " + archive, (progress, ct) =>
+            Task.Run(() => ArchiveService.Pack(source, names, archive, result.Format, progress, ct), ct));
+    }
+
+    void Extract() {
+        var items = ActiveSelection();
+        if (items.Count == 0 || items.Any(x => x.IsDirectory || ArchiveService.FormatOf(x.Name) is null)) {
+            Status("Extract needs .zip, .tar.gz/.tgz or .tar.bz2/.tbz2 archives selected.");
+            return;
+        }
+        var dest = OtherVm.CurrentPath;
+        foreach (var archive in items)
+            _ = Enqueue($"Extract {archive.Name} to {dest}", (_, _) =>
+                Task.Run(() => ArchiveService.Extract(archive.FullPath, ArchiveService.FormatOf(archive.Name)!.Value, dest)));
+    }
+
+    async Task ShowProperties() {
+        if (ActiveVm.SelectedEntry is not { IsParent: false } entry) return;
+        await new PropertiesDialog(entry.FullPath, entry.IsDirectory).ShowDialog(this);
     }
 
     // ---- job queue: one job at a time, progress and outcome in the status line ----
