@@ -14,6 +14,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Welnovo.Commander.Services;
+using Welnovo.Connectivity;
 using Welnovo.UI.Services;
 using Welnovo.UI.ViewModels;
 
@@ -103,6 +104,8 @@ public partial class CommanderWindow {
             case Key.F2 when mods == KeyModifiers.Control: ActiveVm.ViewMode = PaneViewMode.Details; break;
             case Key.F1 when mods == (KeyModifiers.Control | KeyModifiers.Shift): ActiveVm.ViewMode = PaneViewMode.Thumbnails; break;
             case Key.N when mods == KeyModifiers.Control: OpenNewWindow(); break;
+            case Key.F when mods == KeyModifiers.Control: _ = Connect(); break;
+            case Key.F when mods == (KeyModifiers.Control | KeyModifiers.Shift): Disconnect(); break;
             case Key.Escape: _cts?.Cancel(); break;
             default: return;
         }
@@ -145,6 +148,8 @@ public partial class CommanderWindow {
     void OnNewWindow(object? s, EventArgs e) => OpenNewWindow();
     void OnToggleHidden(object? s, EventArgs e) => ToggleHiddenActive();
     void OnRefresh(object? s, EventArgs e) => RefreshBoth();
+    async void OnConnect(object? s, EventArgs e) => await Connect();
+    void OnDisconnect(object? s, EventArgs e) => Disconnect();
     async void OnWebsite(object? s, EventArgs e) => await Launcher.LaunchUriAsync(new Uri(WebsiteUrl));
     async void OnReportBug(object? s, EventArgs e) => await Launcher.LaunchUriAsync(new Uri(ReportBugUrl));
 
@@ -211,7 +216,8 @@ public partial class CommanderWindow {
         new CommanderState { LeftActive = _leftActive, Left = PaneStateOf(Left), Right = PaneStateOf(Right) }.Save();
 
     static PaneState PaneStateOf(LocalBrowserViewModel vm) => new() {
-        Path = vm.CurrentPath,
+        // A remote folder means nothing on the next start.
+        Path = vm.IsRemote ? string.Empty : vm.CurrentPath,
         ViewMode = vm.ViewMode,
         SortColumn = vm.SortColumn,
         SortDescending = vm.SortDescending,
@@ -255,17 +261,24 @@ public partial class CommanderWindow {
         if (!await Ask($"Rename {entry.Name} to:", "Rename", box)) return;
         var name = box.Text?.Trim();
         if (string.IsNullOrEmpty(name) || name == entry.Name) return;
-        var target = Path.Combine(vm.CurrentPath, name);
-        await Enqueue($"Rename {entry.Name} to {name}", (_, _) => Task.Run(() => {
-            if (entry.IsDirectory) Directory.Move(entry.FullPath, target);
-            else File.Move(entry.FullPath, target);
-        }));
+        var session = vm.Session;
+        await Enqueue($"Rename {entry.Name} to {name}", (_, ct) => session is not null
+            ? session.RenameAsync(entry.FullPath, RemoteCombine(vm.CurrentPath, name), ct)
+            : Task.Run(() => {
+                var target = Path.Combine(vm.CurrentPath, name);
+                if (entry.IsDirectory) Directory.Move(entry.FullPath, target);
+                else File.Move(entry.FullPath, target);
+            }));
         vm.SelectedEntry = vm.Entries.FirstOrDefault(x => x.Name == name) ?? vm.SelectedEntry;
     }
 
     async Task Pack() {
         var items = ActiveSelection();
         if (items.Count == 0) return;
+        if (ActiveSession is { } session) {
+            PackRemote(session, items);
+            return;
+        }
         var source = ActiveVm.CurrentPath;
         var suggested = items.Count == 1 ? items[0].Name : Path.GetFileName(source.TrimEnd(Path.DirectorySeparatorChar));
         if (await new PackDialog(suggested).ShowDialog<PackResult?>(this) is not { } result) return;
@@ -273,6 +286,19 @@ public partial class CommanderWindow {
         var names = items.Select(x => x.Name).ToList();
         await Enqueue("Pack " + archive, (progress, ct) =>
             Task.Run(() => ArchiveService.Pack(source, names, archive, result.Format, progress, ct), ct));
+    }
+
+    // On a server that can stream a folder as one archive, each entry comes as <name>.tar.gz.
+    void PackRemote(IFileTransferSession session, List<LocalEntryViewModel> items) {
+        if (!session.SupportsArchiveDownload || OtherVm.IsRemote) {
+            Status(OtherVm.IsRemote ? "Packed downloads go into a local pane." : "This server can't send a folder as an archive.");
+            return;
+        }
+        foreach (var entry in items) {
+            var archive = Path.Combine(OtherVm.CurrentPath, entry.Name + ".tar.gz");
+            // The archive's size is unknown until it is done, so there is no fraction to show.
+            _ = Enqueue("Download " + archive, (_, ct) => session.DownloadArchiveAsync(entry.FullPath, archive, null, ct));
+        }
     }
 
     void Extract() {
@@ -289,7 +315,9 @@ public partial class CommanderWindow {
 
     async Task ShowProperties() {
         if (ActiveVm.SelectedEntry is not { IsParent: false } entry) return;
-        await new PropertiesDialog(entry.FullPath, entry.IsDirectory).ShowDialog(this);
+        await (ActiveSession is { } session
+            ? new PropertiesDialog(entry, session)
+            : new PropertiesDialog(entry.FullPath, entry.IsDirectory)).ShowDialog(this);
     }
 
     // ---- job queue: one job at a time, progress and outcome in the status line ----
@@ -319,8 +347,13 @@ public partial class CommanderWindow {
                 outcome = $"{label}: failed — {ex.Message}";
             }
             _cts = null;
-            // Refreshed before the outcome is shown, since a refresh rewrites the status line.
-            RefreshBoth();
+            // Refreshed before the outcome is shown, since a refresh rewrites the status line; the
+            // job counts as done once both panes show its result.
+            try {
+                await Task.WhenAll(Left.Refresh(), Right.Refresh());
+            } catch {
+                // A server folder that can't be listed any more stays as it was.
+            }
             Status(outcome);
             done.TrySetResult();
         }
@@ -332,17 +365,100 @@ public partial class CommanderWindow {
         if (items.Count > 0) _ = EnqueueTransfer(ActiveVm, OtherVm, items, move);
     }
 
-    // Copy, or move (copy then remove the source), of rows of one pane into the other pane's folder.
+    // Copy, or move (copy then remove the source), of rows of one pane into the other pane's folder;
+    // between a server and the local disk that is a download or an upload.
     async Task EnqueueTransfer(LocalBrowserViewModel from, LocalBrowserViewModel to, List<LocalEntryViewModel> items, bool move) {
         var dest = to.CurrentPath;
-        if (from.CurrentPath == dest) {
+        if (from.Session is not null && to.Session is not null) {
+            Status("Copying between two servers isn't supported; copy through a local folder.");
+            return;
+        }
+        if (from.Session == to.Session && from.CurrentPath == dest) {
             Status("Source and target are the same folder.");
             return;
         }
-        var existing = items.Count(x => Path.Exists(Path.Combine(dest, x.Name)));
+        var existing = items.Count(x => to.IsRemote ? to.Entries.Any(e => e.Name == x.Name) : Path.Exists(Path.Combine(dest, x.Name)));
         if (existing > 0 && !await Confirm($"{existing} item(s) already exist in {dest}. Overwrite?", "Overwrite")) return;
         var label = $"{(move ? "Move" : "Copy")} {items.Count} item(s) to {dest}";
-        await Enqueue(label, (progress, ct) => Task.Run(() => CopyLocal(items, dest, move, progress, ct), ct));
+        await Enqueue(label, (progress, ct) => from.Session is { } source ? Download(source, items, dest, move, progress, ct)
+            : to.Session is { } target ? Upload(target, items, dest, move, progress, ct)
+            : Task.Run(() => CopyLocal(items, dest, move, progress, ct), ct));
+    }
+
+    // Progress of one file's bytes within the whole transfer of `count` items.
+    static IProgress<ulong> ItemProgress(IProgress<double> progress, int index, int count, long size) =>
+        new Progress<ulong>(b => progress.Report((index + (double)b / Math.Max(1, size)) / count));
+
+    static async Task Download(IFileTransferSession session, List<LocalEntryViewModel> items, string dest, bool move,
+        IProgress<double> progress, CancellationToken ct) {
+        for (var i = 0; i < items.Count; i++) {
+            var item = items[i];
+            var target = Path.Combine(dest, item.Name);
+            if (item.IsDirectory) await session.DownloadDirectoryAsync(item.FullPath, target, ct);
+            else await session.DownloadFileAsync(item.FullPath, target, ItemProgress(progress, i, items.Count, item.Size), ct);
+            if (move) await DeleteRemote(session, item.FullPath, item.IsDirectory, ct);
+            progress.Report((i + 1.0) / items.Count);
+        }
+    }
+
+    static async Task Upload(IFileTransferSession session, List<LocalEntryViewModel> items, string dest, bool move,
+        IProgress<double> progress, CancellationToken ct) {
+        for (var i = 0; i < items.Count; i++) {
+            var item = items[i];
+            var target = RemoteCombine(dest, item.Name);
+            if (item.IsDirectory) await session.UploadDirectoryAsync(item.FullPath, target, ct);
+            else await session.UploadFileAsync(item.FullPath, target, ItemProgress(progress, i, items.Count, item.Size), ct);
+            if (move) {
+                if (item.IsDirectory) Directory.Delete(item.FullPath, recursive: true);
+                else File.Delete(item.FullPath);
+            }
+            progress.Report((i + 1.0) / items.Count);
+        }
+    }
+
+    // Folders are emptied first: SFTP removes only empty ones.
+    static async Task DeleteRemote(IFileTransferSession session, string path, bool isDirectory, CancellationToken ct) {
+        if (isDirectory)
+            foreach (var child in await session.ListDirectoryAsync(path, ct))
+                await DeleteRemote(session, child.FullPath, child.IsDirectory, ct);
+        await session.DeleteAsync(path, isDirectory, ct);
+    }
+
+    // ---- remote panes ----
+
+    async Task Connect() {
+        if (await new ConnectDialog().ShowDialog<ConnectResult?>(this) is { } result) await ConnectActiveAsync(result);
+    }
+
+    /// <summary>Connects the active pane; a failure goes to the status line and the pane stays as it was.</summary>
+    internal async Task ConnectActiveAsync(ConnectResult r) {
+        var vm = ActiveVm;
+        IFileTransferSession session = r.Protocol switch {
+            RemoteProtocol.Sftp => new SftpSession(),
+            RemoteProtocol.Ftp => new FtpSession(),
+            RemoteProtocol.Ftps => new FtpSession(useFtps: true),
+            _ => new S3Session(r.Region, r.Bucket),
+        };
+        Status($"Connecting to {r.Options.Host}…");
+        try {
+            await session.ConnectAsync(r.Options);
+            await vm.ConnectAsync(session);
+        } catch (Exception ex) {
+            session.Dispose();
+            Status($"Connecting to {r.Options.Host} failed: {ex.Message}");
+            return;
+        }
+        (ActiveSession as IDisposable)?.Dispose();
+        SetActiveSession(session);
+        Status($"Connected to {r.Options.Host}.");
+    }
+
+    void Disconnect() {
+        if (ActiveSession is not { } session) return;
+        SetActiveSession(null);
+        ActiveVm.Disconnect();
+        session.Dispose();
+        Status("Disconnected.");
     }
 
     static void CopyLocal(List<LocalEntryViewModel> items, string dest, bool move, IProgress<double> progress, CancellationToken ct) {

@@ -87,7 +87,7 @@ public partial class CommanderWindow : Window {
     static string RemoteCombine(string dir, string name) =>
         dir.EndsWith('/') ? dir + name : dir + "/" + name;
 
-    static string RemoteParent(string path) {
+    internal static string RemoteParent(string path) {
         var trimmed = path.TrimEnd('/');
         var idx = trimmed.LastIndexOf('/');
         // Examples: "/a/b/" gives "/a", "/a" gives "/" (idx 0), and a name with no slash also

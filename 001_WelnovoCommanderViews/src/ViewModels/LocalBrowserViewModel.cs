@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using Welnovo.Commander.Views;
+using Welnovo.Connectivity;
 
 namespace Welnovo.UI.ViewModels;
 
@@ -29,7 +31,10 @@ public sealed class LocalBrowserViewModel : INotifyPropertyChanged
 
     public string CurrentPath { get; private set; } = string.Empty;
 
-    public bool IsRemote { get; private set; }
+    /// <summary>The server this pane browses, or null for the local disk.</summary>
+    public IFileTransferSession? Session { get; private set; }
+
+    public bool IsRemote => Session is not null;
 
     /// <summary>Asked when a folder is refused; the pane then opens the path it returns.</summary>
     public Func<string, Task<string?>>? RequestAccessAsync { get; set; }
@@ -76,6 +81,12 @@ public sealed class LocalBrowserViewModel : INotifyPropertyChanged
 
     public void Navigate(string path)
     {
+        if (Session is { } session)
+        {
+            // A remote folder that can't be listed leaves the pane where it was.
+            _ = ListRemoteAsync(session, path);
+            return;
+        }
         path = Path.GetFullPath(path);
         List<LocalEntryViewModel> entries;
         try
@@ -98,7 +109,44 @@ public sealed class LocalBrowserViewModel : INotifyPropertyChanged
         Show(path, entries);
     }
 
-    public void Refresh() => Navigate(CurrentPath);
+    /// <summary>Reads the folder again; for a server the task ends once the new listing shows.</summary>
+    public Task Refresh()
+    {
+        if (Session is { } session) return ListRemoteAsync(session, CurrentPath);
+        Navigate(CurrentPath);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Switches the pane to a connected session's home folder; throws if it can't be listed.</summary>
+    public async Task ConnectAsync(IFileTransferSession session)
+    {
+        var home = session.HomeDirectory();
+        var entries = await ListAsync(session, home);
+        Session = session;
+        Show(home, entries);
+    }
+
+    /// <summary>Back to the local disk, in the home folder.</summary>
+    public void Disconnect()
+    {
+        Session = null;
+        Navigate(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+    }
+
+    private async Task ListRemoteAsync(IFileTransferSession session, string path)
+    {
+        var entries = await ListAsync(session, path);
+        // A listing that arrives after the pane was disconnected is dropped.
+        if (Session == session) Show(path, entries);
+    }
+
+    private static async Task<List<LocalEntryViewModel>> ListAsync(IFileTransferSession session, string path)
+    {
+        var entries = (await session.ListDirectoryAsync(path)).Select(LocalEntryViewModel.From).ToList();
+        if (path.TrimEnd('/').Length > 0)
+            entries.Insert(0, new LocalEntryViewModel { Name = "..", FullPath = CommanderWindow.RemoteParent(path), IsDirectory = true, IsParent = true });
+        return entries;
+    }
 
     public void ToggleHidden() => ShowHidden = !ShowHidden;
 

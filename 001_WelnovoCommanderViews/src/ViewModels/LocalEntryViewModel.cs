@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Avalonia.Media.Imaging;
 using Welnovo.Commander.Views;
+using Welnovo.Connectivity;
 
 namespace Welnovo.UI.ViewModels;
 
@@ -50,5 +51,15 @@ public sealed class LocalEntryViewModel : INotifyPropertyChanged
         Size = info is FileInfo file ? file.Length : 0,
         Modified = info.LastWriteTime,
         Mode = OperatingSystem.IsWindows() ? 0 : (int)info.UnixFileMode,
+    };
+
+    public static LocalEntryViewModel From(SftpFileEntry entry) => new()
+    {
+        Name = entry.Name,
+        FullPath = entry.FullPath,
+        IsDirectory = entry.IsDirectory,
+        Size = entry.Size,
+        Modified = entry.LastModified.LocalDateTime,
+        Mode = entry.Mode,
     };
 }
