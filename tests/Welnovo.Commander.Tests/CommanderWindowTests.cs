@@ -15,13 +15,6 @@ namespace Welnovo.Commander.Tests;
 
 public sealed class CommanderWindowTests
 {
-    private static void Press(Window w, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
-    {
-        w.KeyPress(key, modifiers, PhysicalKey.None, null);
-        w.KeyRelease(key, modifiers, PhysicalKey.None, null);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static void Click(Window w, Control control)
     {
         var at = control.TranslatePoint(new Point(4, 4), w)!.Value;
@@ -29,8 +22,6 @@ public sealed class CommanderWindowTests
         w.MouseUp(at, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
     }
-
-    private static void Select(LocalBrowserViewModel vm, string name) => vm.SelectedEntry = vm.Entries.Single(e => e.Name == name);
 
     private static string[] Names(LocalBrowserViewModel vm) => vm.Entries.Select(e => e.Name).ToArray();
 

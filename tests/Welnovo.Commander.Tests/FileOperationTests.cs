@@ -14,25 +14,12 @@ namespace Welnovo.Commander.Tests;
 
 public sealed class FileOperationTests
 {
-    private static void Press(Window w, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
-    {
-        // No key release: the key may close the window it went to.
-        w.KeyPress(key, modifiers, PhysicalKey.None, null);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task<Window> Dialog(Func<Window, bool> which)
-    {
-        await Until(() => WindowManager.Open.Any(which));
-        return WindowManager.Open.Single(which);
-    }
-
     [AvaloniaFact]
     public async Task Rename_ShiftF6AsksForTheNameRenamesAndKeepsItSelected()
     {
         var root = Tree();
         var w = Open(root);
-        w.Left.SelectedEntry = w.Left.Entries.Single(e => e.Name == "c.txt");
+        Select(w.Left, "c.txt");
         Press(w, Key.F6, RawInputModifiers.Shift);
         var ask = await Dialog(x => x is not CommanderWindow);
         var box = ask.GetVisualDescendants().OfType<TextBox>().Single();
@@ -79,7 +66,7 @@ public sealed class FileOperationTests
     public void Extract_OfAFileThatIsNoArchiveOnlySaysSo()
     {
         var w = Open(Tree());
-        w.Left.SelectedEntry = w.Left.Entries.Single(e => e.Name == "c.txt");
+        Select(w.Left, "c.txt");
         Press(w, Key.F9, RawInputModifiers.Alt);
         Assert.StartsWith("Extract needs", w.StatusText.Text);
         w.Close();
@@ -110,7 +97,7 @@ public sealed class FileOperationTests
         var file = Path.Combine(root, "c.txt");
         File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         var w = Open(root);
-        w.Left.SelectedEntry = w.Left.Entries.Single(e => e.Name == "c.txt");
+        Select(w.Left, "c.txt");
         Press(w, Key.Enter, RawInputModifiers.Alt);
         var props = (PropertiesDialog)await Dialog(x => x is PropertiesDialog);
         Assert.Equal("c.txt", props.NameVal.Text);

@@ -14,21 +14,6 @@ namespace Welnovo.Commander.Tests;
 
 public sealed class RemotePaneTests
 {
-    private static void Press(Window w, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
-    {
-        w.KeyPress(key, modifiers, PhysicalKey.None, null);
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static async Task<Window> Dialog(Func<Window, bool> which)
-    {
-        await Until(() => WindowManager.Open.Any(which));
-        return WindowManager.Open.Single(which);
-    }
-
-    private static void Select(UI.ViewModels.LocalBrowserViewModel vm, string name) =>
-        vm.SelectedEntry = vm.Entries.Single(e => e.Name == name);
-
     [AvaloniaFact]
     public async Task Sftp_PaneBrowsesCopiesBothWaysRenamesChmodsPacksAndDisconnects()
     {

@@ -1,11 +1,14 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Welnovo.Commander;
 using Welnovo.Commander.Services;
 using Welnovo.Commander.Tests;
 using Welnovo.Commander.Views;
 using Welnovo.UI.Services;
+using Welnovo.UI.ViewModels;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
@@ -45,6 +48,22 @@ public static class TestApp
         File.WriteAllText(Path.Combine(root, "c.txt"), "ccc");
         File.WriteAllText(Path.Combine(root, ".dot"), "");
         return root;
+    }
+
+    /// <summary>A key press; no release, since the key may close the window it went to.</summary>
+    public static void Press(Window w, Key key, RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        w.KeyPress(key, modifiers, PhysicalKey.None, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static void Select(LocalBrowserViewModel vm, string name) => vm.SelectedEntry = vm.Entries.Single(e => e.Name == name);
+
+    /// <summary>The window that a key or job opened, once it is open.</summary>
+    public static async Task<Window> Dialog(Func<Window, bool> which)
+    {
+        await Until(() => WindowManager.Open.Any(which));
+        return WindowManager.Open.Single(which);
     }
 
     public static async Task Until(Func<bool> condition)
