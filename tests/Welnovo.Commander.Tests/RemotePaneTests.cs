@@ -3,7 +3,6 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Welnovo.Commander.Views;
 using Welnovo.Connectivity.Tests;
 using Welnovo.UI.Services;
@@ -50,9 +49,7 @@ public sealed class RemotePaneTests
 
         // Rename on the server.
         Press(w, Key.F6, RawInputModifiers.Shift);
-        var ask = await Dialog(x => x is not CommanderWindow);
-        ask.GetVisualDescendants().OfType<TextBox>().Single().Text = folder + "-r";
-        Press(ask, Key.Enter);
+        await AnswerPrompt(folder + "-r");
         await Until(() => w.Right.SelectedEntry?.Name == folder + "-r");
 
         // Properties: Apply changes the mode on the server.

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Welnovo.Commander;
 using Welnovo.Commander.Services;
 using Welnovo.Commander.Tests;
@@ -64,6 +65,17 @@ public static class TestApp
     {
         await Until(() => WindowManager.Open.Any(which));
         return WindowManager.Open.Single(which);
+    }
+
+    /// <summary>Fills in the open prompt (Rename's) and confirms it; returns what it was prefilled with.</summary>
+    public static async Task<string?> AnswerPrompt(string text)
+    {
+        var ask = await Dialog(x => x is not CommanderWindow);
+        var box = ask.GetVisualDescendants().OfType<TextBox>().Single();
+        var prefilled = box.Text;
+        box.Text = text;
+        Press(ask, Key.Enter);
+        return prefilled;
     }
 
     public static async Task Until(Func<bool> condition)
