@@ -71,9 +71,7 @@ namespace Welnovo.Connectivity
             IProgress<ulong>? progress = null, CancellationToken ct = default)
         {
             EnsureConnected();
-            // Resume continues an existing local file from its current length instead of starting
-            // over.
-            await _client!.DownloadFile(localPath, remotePath, FtpLocalExists.Resume,
+            await _client!.DownloadFile(localPath, remotePath, FtpLocalExists.Overwrite,
                 FtpVerify.None, Adapt(progress), ct);
         }
 

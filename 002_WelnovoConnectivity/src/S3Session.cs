@@ -28,10 +28,11 @@ public sealed class S3Session : IFileTransferSession, IDisposable
         if (!string.IsNullOrEmpty(_region))   cfg.AuthenticationRegion = _region;
         // The SSH username and password serve as the access key and secret; a null password
         // becomes empty.
-        _client = new AmazonS3Client(opts.Username, opts.Password ?? string.Empty, cfg);
+        var client = new AmazonS3Client(opts.Username, opts.Password ?? string.Empty, cfg);
         // cheap creds+bucket check up front
-        await _client.ListObjectsV2Async(
+        await client.ListObjectsV2Async(
             new ListObjectsV2Request { BucketName = _bucket, MaxKeys = 1 }, ct);
+        _client = client;
     }
 
     public string HomeDirectory() => "/";

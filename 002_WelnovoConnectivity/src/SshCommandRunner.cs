@@ -72,6 +72,8 @@ public sealed class SshCommandRunner
             {
                 var client = ConnectChain(o, chain);
                 using var cmd = client.CreateCommand(command);
+                // Disposing the command is what releases a ReadLine waiting for its output.
+                lock (chain) chain.Add(cmd);
                 // No command timeout here, so the stream runs until the remote command ends or the
                 // stopper is disposed.
                 cmd.CommandTimeout = Timeout.InfiniteTimeSpan;
@@ -146,6 +148,8 @@ public sealed class SshCommandRunner
             {
                 var client = ConnectChain(o, chain);
                 using var cmd = client.CreateCommand(command);
+                // Disposing the command is what releases a ReadLine waiting for its output.
+                lock (chain) chain.Add(cmd);
                 cmd.CommandTimeout = timeout;
                 var asyncResult = cmd.BeginExecute();
                 using var reader = new StreamReader(cmd.OutputStream);

@@ -85,6 +85,15 @@ public sealed class FileTransferTests
         var name = "t-" + Guid.NewGuid().ToString("N");
         await RoundTrip(s, "/" + name);
 
+        // An existing local file is replaced, whether shorter or longer than the remote one.
+        var local = Path.Combine(Directory.CreateTempSubdirectory("welnovo-ftp").FullName, "x.txt");
+        foreach (var old in new[] { "XY", "0123456789" })
+        {
+            File.WriteAllText(local, old);
+            await s.DownloadFileAsync($"/{name}/renamed.txt", local);
+            Assert.Equal("alpha"u8.ToArray(), File.ReadAllBytes(local));
+        }
+
         await s.ChangePermissionsAsync($"/{name}/renamed.txt", 0x1C0);
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute,
             File.GetUnixFileMode(Path.Combine(Servers.FtpRoot, name, "renamed.txt")));
@@ -101,8 +110,15 @@ public sealed class FileTransferTests
         using (var admin = new AmazonS3Client("test", "test", new AmazonS3Config { ServiceURL = Servers.S3Url, ForcePathStyle = true }))
             await admin.PutBucketAsync(bucket);
 
+        var login = new SshConnectionOptions { Host = Servers.S3Url, Username = "test", Password = "test" };
+        using (var missing = new S3Session("us-east-1", bucket + "-missing"))
+        {
+            await Assert.ThrowsAnyAsync<AmazonS3Exception>(() => missing.ConnectAsync(login));
+            Assert.False(missing.IsConnected);
+        }
+
         using var s = new S3Session("us-east-1", bucket);
-        await s.ConnectAsync(new SshConnectionOptions { Host = Servers.S3Url, Username = "test", Password = "test" });
+        await s.ConnectAsync(login);
         await RoundTrip(s, "/docs");
 
         await s.RenameAsync("/docs", "/moved");
