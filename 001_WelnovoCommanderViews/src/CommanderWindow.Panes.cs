@@ -30,7 +30,7 @@ public partial class CommanderWindow {
     // Window 2 and up always carry their number; window 1 does while another one is open.
     bool NumberInstances => _no > 1 || WindowManager.Open.OfType<CommanderWindow>().Skip(1).Any();
 
-    bool InTextBox => FocusManager?.GetFocusedElement() is TextBox;
+    bool InTextBox => FocusManager?.GetFocusedElement() is TextBox { IsReadOnly: false };
 
     protected override void OnOpened(EventArgs e) {
         base.OnOpened(e);
@@ -248,8 +248,6 @@ public partial class CommanderWindow {
         return await dialog.ShowDialog<bool>(this);
     }
 
-    // ---- rename, pack, extract, properties of the active pane's selection ----
-
     async void OnRename(object? s, RoutedEventArgs e) => await Rename();
     async void OnPack(object? s, RoutedEventArgs e) => await Pack();
     void OnExtract(object? s, RoutedEventArgs e) => Extract();
@@ -279,6 +277,10 @@ public partial class CommanderWindow {
             PackRemote(session, items);
             return;
         }
+        if (OtherVm.IsRemote) {
+            Status("Archives are packed into a local pane.");
+            return;
+        }
         var source = ActiveVm.CurrentPath;
         var suggested = items.Count == 1 ? items[0].Name : Path.GetFileName(source.TrimEnd(Path.DirectorySeparatorChar));
         if (await new PackDialog(suggested).ShowDialog<PackResult?>(this) is not { } result) return;
@@ -303,6 +305,10 @@ public partial class CommanderWindow {
 
     void Extract() {
         var items = ActiveSelection();
+        if (ActiveVm.IsRemote || OtherVm.IsRemote) {
+            Status("Archives are extracted only between local panes.");
+            return;
+        }
         if (items.Count == 0 || items.Any(x => x.IsDirectory || ArchiveService.FormatOf(x.Name) is null)) {
             Status("Extract needs .zip, .tar.gz/.tgz or .tar.bz2/.tbz2 archives selected.");
             return;
@@ -319,8 +325,6 @@ public partial class CommanderWindow {
             ? new PropertiesDialog(entry, session)
             : new PropertiesDialog(entry.FullPath, entry.IsDirectory)).ShowDialog(this);
     }
-
-    // ---- job queue: one job at a time, progress and outcome in the status line ----
 
     Task Enqueue(string label, Func<IProgress<double>, CancellationToken, Task> work) {
         var done = new TaskCompletionSource();
@@ -377,6 +381,11 @@ public partial class CommanderWindow {
             Status("Source and target are the same folder.");
             return;
         }
+        var sep = Path.DirectorySeparatorChar;
+        if (from.Session is null && to.Session is null && items.Any(x => x.IsDirectory && (dest.TrimEnd(sep) + sep).StartsWith(x.FullPath + sep))) {
+            Status("A folder can't go into itself or its own subfolder.");
+            return;
+        }
         var existing = items.Count(x => to.IsRemote ? to.Entries.Any(e => e.Name == x.Name) : Path.Exists(Path.Combine(dest, x.Name)));
         if (existing > 0 && !await Confirm($"{existing} item(s) already exist in {dest}. Overwrite?", "Overwrite")) return;
         var label = $"{(move ? "Move" : "Copy")} {items.Count} item(s) to {dest}";
@@ -424,14 +433,13 @@ public partial class CommanderWindow {
         await session.DeleteAsync(path, isDirectory, ct);
     }
 
-    // ---- remote panes ----
-
     async Task Connect() {
         if (await new ConnectDialog().ShowDialog<ConnectResult?>(this) is { } result) await ConnectActiveAsync(result);
     }
 
     /// <summary>Connects the active pane; a failure goes to the status line and the pane stays as it was.</summary>
     internal async Task ConnectActiveAsync(ConnectResult r) {
+        var left = _leftActive;
         var vm = ActiveVm;
         IFileTransferSession session = r.Protocol switch {
             RemoteProtocol.Sftp => new SftpSession(),
@@ -448,8 +456,8 @@ public partial class CommanderWindow {
             Status($"Connecting to {r.Options.Host} failed: {ex.Message}");
             return;
         }
-        (ActiveSession as IDisposable)?.Dispose();
-        SetActiveSession(session);
+        ((left ? _leftSession : _rightSession) as IDisposable)?.Dispose();
+        if (left) _leftSession = session; else _rightSession = session;
         Status($"Connected to {r.Options.Host}.");
     }
 
@@ -485,8 +493,6 @@ public partial class CommanderWindow {
             else File.Delete(item.FullPath);
         }
     }
-
-    // ---- drag and drop between the panes ----
 
     void OnListPointerPressed(object? sender, PointerPressedEventArgs e) {
         _dragCandidateList = sender as ListBox;

@@ -160,8 +160,15 @@ public sealed class CommanderWindowTests
         var src = Tree();
         var dst = Directory.CreateTempSubdirectory("welnovo-dst").FullName;
         var w = Open(src);
-        w.Right.Navigate(dst);
+        w.Right.Navigate(Path.Combine(src, "a", "deep"));
         Select(w.Left, "a");
+        Press(w, Key.F5);
+        Assert.Equal("A folder can't go into itself or its own subfolder.", w.StatusText.Text);
+        Assert.False(Directory.Exists(Path.Combine(src, "a", "deep", "a")));
+
+        // The read-only path box doesn't keep the keys once clicked.
+        w.Right.Navigate(dst);
+        Click(w, w.LeftPathBox);
         Press(w, Key.F5);
         await Until(() => File.Exists(Path.Combine(dst, "a", "deep", "y.txt")));
         Assert.True(Directory.Exists(Path.Combine(src, "a")));

@@ -75,13 +75,21 @@ public sealed class RemotePaneTests
     }
 
     [AvaloniaFact]
-    public async Task Ftp_PaneListsTheServersFolder()
+    public async Task Ftp_PaneListsTheServersFolderButPacksAndExtractsNothing()
     {
         File.WriteAllText(Path.Combine(Servers.FtpRoot, "listed-" + Environment.ProcessId + ".txt"), "hi");
         var w = Open(Tree());
         await w.ConnectActiveAsync(new ConnectResult(RemoteProtocol.Ftp, Servers.Ftp(), "", ""));
         Assert.True(w.Left.IsRemote);
         Assert.Contains(w.Left.Entries, e => e.Name == "listed-" + Environment.ProcessId + ".txt" && e.Size == 2);
+
+        // Packing and extracting stay between local panes.
+        Press(w, Key.Tab);
+        Select(w.Right, "c.txt");
+        Press(w, Key.F5, RawInputModifiers.Alt);
+        Assert.Equal("Archives are packed into a local pane.", w.StatusText.Text);
+        Press(w, Key.F9, RawInputModifiers.Alt);
+        Assert.Equal("Archives are extracted only between local panes.", w.StatusText.Text);
         w.Close();
     }
 
