@@ -49,7 +49,8 @@ public sealed class FileOperationTests
             Press(w, Key.Tab);
             w.Right.SelectedEntry = w.Right.Entries.Single(e => e.Name.StartsWith("bundle."));
             Press(w, Key.F9, RawInputModifiers.Alt);
-            await Until(() => File.Exists(Path.Combine(back, "a", "deep", "y.txt")));
+            await Until(() => w.StatusText.Text?.StartsWith("Extract") == true && w.StatusText.Text.EndsWith("done"));
+            Assert.True(File.Exists(Path.Combine(back, "a", "deep", "y.txt")));
             Assert.Equal("x", File.ReadAllText(Path.Combine(back, "a", "x.txt")));
             Assert.Equal("ccc", File.ReadAllText(Path.Combine(back, "c.txt")));
             Assert.False(Directory.Exists(Path.Combine(back, "b")));
