@@ -442,7 +442,7 @@ public partial class CommanderWindow {
         var left = _leftActive;
         var vm = ActiveVm;
         IFileTransferSession session = r.Protocol switch {
-            RemoteProtocol.Sftp => new SftpSession(),
+            RemoteProtocol.Sftp => new SftpSession { OnVerifyHostKey = AskHostKey },
             RemoteProtocol.Ftp => new FtpSession(),
             RemoteProtocol.Ftps => new FtpSession(useFtps: true),
             _ => new S3Session(r.Region, r.Bucket),
@@ -460,6 +460,12 @@ public partial class CommanderWindow {
         if (left) _leftSession = session; else _rightSession = session;
         Status($"Connected to {r.Options.Host}.");
     }
+
+    // Called on the connecting thread. No known-hosts store is kept here, so each connect asks.
+    HostKeyPromptResult AskHostKey(HostKeyPrompt p) =>
+        Dispatcher.UIThread.InvokeAsync(() => Confirm(
+            $"The host key of {p.Host}:{p.Port} is unknown:\n{p.KeyAlgorithm} SHA256:{p.FingerprintSha256}\nConnect and trust it this time?", "Connect"))
+            .GetAwaiter().GetResult() ? HostKeyPromptResult.TrustOnce : HostKeyPromptResult.Reject;
 
     void Disconnect() {
         if (ActiveSession is not { } session) return;

@@ -4,15 +4,26 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
+using Welnovo.Core;
+using Welnovo.Core.Model;
 
 namespace Welnovo.Connectivity;
 
 /// <summary>Controls SFTP (Renci.SshNet).</summary>
 public sealed class SftpSession : IFileTransferSession
 {
+    private readonly IKnownHostsStore? _knownHosts;
     private SftpClient? _client;
     private SshConnectionOptions? _opts;
+    // The fingerprint trusted at connect; the archive download's own connection accepts only it.
+    private string? _hostKey;
+
+    public SftpSession(IKnownHostsStore? knownHosts = null) { _knownHosts = knownHosts; }
+
+    /// <summary>Asked about unknown and changed host keys; without it they are rejected.</summary>
+    public Func<HostKeyPrompt, HostKeyPromptResult>? OnVerifyHostKey { get; set; }
 
     public bool IsConnected => _client?.IsConnected ?? false;
 
@@ -60,11 +71,37 @@ public sealed class SftpSession : IFileTransferSession
         if (opts.KeepAliveSeconds > 0)
             _client.KeepAliveInterval = System.TimeSpan.FromSeconds(opts.KeepAliveSeconds);
         _client.OperationTimeout = System.TimeSpan.FromSeconds(30);
+        _client.HostKeyReceived += (_, e) => VerifyHostKey(opts, e);
         _client.Connect();
     }
 
     public Task ConnectAsync(SshConnectionOptions opts, CancellationToken ct = default) =>
         Task.Run(() => Connect(opts), ct);
+
+    private void VerifyHostKey(SshConnectionOptions o, HostKeyEventArgs e)
+    {
+        var cls = HostKeyPolicy.Classify(_knownHosts?.Find(o.Host, o.Port, e.HostKeyName), e.FingerPrintSHA256);
+        var answer = cls == HostKeyClassification.KnownMatch
+            ? HostKeyPromptResult.TrustOnce
+            : OnVerifyHostKey?.Invoke(new HostKeyPrompt
+            {
+                Host = o.Host,
+                Port = o.Port,
+                KeyAlgorithm = e.HostKeyName,
+                FingerprintSha256 = e.FingerPrintSHA256,
+                IsMismatch = cls == HostKeyClassification.Mismatch
+            }) ?? HostKeyPromptResult.Reject;
+        if (answer == HostKeyPromptResult.TrustAndRemember)
+            _knownHosts?.Upsert(new KnownHost
+            {
+                Host = o.Host,
+                Port = o.Port,
+                KeyAlgorithm = e.HostKeyName,
+                FingerprintSha256 = e.FingerPrintSHA256
+            });
+        e.CanTrust = answer != HostKeyPromptResult.Reject;
+        if (e.CanTrust) _hostKey = e.FingerPrintSHA256;
+    }
 
     public string HomeDirectory()
     {
@@ -188,6 +225,7 @@ public sealed class SftpSession : IFileTransferSession
             using var ssh = new SshClient(BuildConnectionInfo(_opts));
             if (_opts.KeepAliveSeconds > 0)
                 ssh.KeepAliveInterval = System.TimeSpan.FromSeconds(_opts.KeepAliveSeconds);
+            ssh.HostKeyReceived += (_, e) => e.CanTrust = e.FingerPrintSHA256 == _hostKey;
             ssh.Connect();
 
             // Check tar

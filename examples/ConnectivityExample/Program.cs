@@ -14,7 +14,14 @@ var options = new SshConnectionOptions
     Host = args[0], Port = int.Parse(args[1]), Username = args[2], Password = args[3],
 };
 
-using (var sftp = new SftpSession())
+// The example keeps no known-hosts store: it shows each host key and trusts it once.
+HostKeyPromptResult TrustOnce(HostKeyPrompt key)
+{
+    Console.WriteLine($"host key {key.KeyAlgorithm} SHA256:{key.FingerprintSha256} (trusted once)");
+    return HostKeyPromptResult.TrustOnce;
+}
+
+using (var sftp = new SftpSession { OnVerifyHostKey = TrustOnce })
 {
     await sftp.ConnectAsync(options);
     var home = sftp.HomeDirectory();
@@ -24,14 +31,7 @@ using (var sftp = new SftpSession())
 }
 
 var closed = new TaskCompletionSource();
-using var shell = new SshShellSession
-{
-    OnVerifyHostKey = key =>
-    {
-        Console.WriteLine($"host key {key.KeyAlgorithm} SHA256:{key.FingerprintSha256} (trusted once)");
-        return HostKeyPromptResult.TrustOnce;
-    },
-};
+using var shell = new SshShellSession { OnVerifyHostKey = TrustOnce };
 shell.OutputReceived += bytes => Console.Write(Encoding.UTF8.GetString(bytes));
 shell.Closed += _ => closed.TrySetResult();
 shell.Connect(options, 100, 30);

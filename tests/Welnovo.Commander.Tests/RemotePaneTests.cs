@@ -19,8 +19,14 @@ public sealed class RemotePaneTests
         var local = Tree();
         var w = Open(local);
         Press(w, Key.Tab);
-        await w.ConnectActiveAsync(new ConnectResult(RemoteProtocol.Sftp, Servers.Ssh(), "", ""));
-        Assert.True(w.Right.IsRemote);
+        // The unknown host key is put to the user: Cancel refuses it, Connect trusts it.
+        foreach (var trust in new[] { false, true })
+        {
+            var connecting = w.ConnectActiveAsync(new ConnectResult(RemoteProtocol.Sftp, Servers.Ssh(), "", ""));
+            await AnswerHostKey(trust);
+            await Until(() => connecting.IsCompleted);
+            Assert.Equal(trust, w.Right.IsRemote);
+        }
         var home = w.Right.CurrentPath;
         Assert.StartsWith("/", home);
         var folder = "up-" + Guid.NewGuid().ToString("N")[..8];
@@ -98,7 +104,9 @@ public sealed class RemotePaneTests
     {
         var root = Tree();
         var w = Open(root);
-        await w.ConnectActiveAsync(new ConnectResult(RemoteProtocol.Sftp, Servers.Ssh("wrong"), "", ""));
+        var connecting = w.ConnectActiveAsync(new ConnectResult(RemoteProtocol.Sftp, Servers.Ssh("wrong"), "", ""));
+        await AnswerHostKey(true);
+        await Until(() => connecting.IsCompleted);
         Assert.False(w.Left.IsRemote);
         Assert.Equal(root, w.Left.CurrentPath);
         Assert.StartsWith($"Connecting to {Servers.Host} failed", w.StatusText.Text);

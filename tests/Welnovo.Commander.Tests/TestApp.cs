@@ -78,6 +78,14 @@ public static class TestApp
         return prefilled;
     }
 
+    /// <summary>Answers the open host-key question with Connect or Cancel.</summary>
+    public static async Task AnswerHostKey(bool trust)
+    {
+        var ask = await Dialog(x => x is not CommanderWindow);
+        ask.GetVisualDescendants().OfType<Button>().Single(b => b.IsDefault == trust)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+    }
+
     public static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 400 && !condition(); i++)

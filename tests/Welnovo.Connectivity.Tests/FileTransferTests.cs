@@ -1,6 +1,7 @@
 using System.Formats.Tar;
 using System.IO.Compression;
 using Amazon.S3;
+using Renci.SshNet.Common;
 using Xunit;
 
 namespace Welnovo.Connectivity.Tests;
@@ -36,7 +37,11 @@ public sealed class FileTransferTests
     [Fact]
     public async Task Sftp_FileOperationsPermissionsAndArchive()
     {
-        using var s = new SftpSession();
+        // A host key that the store doesn't hold and no prompt trusts is refused.
+        using (var unknown = new SftpSession(new KnownHosts()))
+            await Assert.ThrowsAsync<SshConnectionException>(() => unknown.ConnectAsync(Servers.Ssh()));
+
+        using var s = new SftpSession(KnownHosts.WithServerKey());
         await Assert.ThrowsAsync<InvalidOperationException>(() => s.ListDirectoryAsync("/"));
         await s.ConnectAsync(Servers.Ssh());
         var dir = s.HomeDirectory() + "/t-" + Guid.NewGuid().ToString("N");
@@ -67,12 +72,12 @@ public sealed class FileTransferTests
     public async Task Sftp_KeyFileAndAgentLoginsConnect()
     {
         var keyOptions = new SshConnectionOptions { Host = Servers.Host, Port = Servers.SshPort, Username = Servers.User, PrivateKeyPath = Servers.KeyFile };
-        using (var withKey = new SftpSession())
+        using (var withKey = new SftpSession(KnownHosts.WithServerKey()))
         {
             await withKey.ConnectAsync(keyOptions);
             Assert.True(withKey.IsConnected);
         }
-        using var withAgent = new SftpSession();
+        using var withAgent = new SftpSession(KnownHosts.WithServerKey());
         await withAgent.ConnectAsync(new SshConnectionOptions { Host = Servers.Host, Port = Servers.SshPort, Username = Servers.User, UseAgent = true });
         Assert.True(withAgent.IsConnected);
     }
