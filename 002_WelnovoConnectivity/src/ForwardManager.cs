@@ -33,7 +33,8 @@ namespace Welnovo.Connectivity
             // ForwardError, tagged with the rule.
             fp.Exception += (_, e) => ForwardError?.Invoke(rule, e.Exception);
             _client.AddForwardedPort(fp);
-            fp.Start();
+            try { fp.Start(); }
+            catch { _client.RemoveForwardedPort(fp); fp.Dispose(); throw; }
             // Recorded only after Start returns, so a port that fails to bind is never listed as
             // active.
             _active.Add((rule, fp));

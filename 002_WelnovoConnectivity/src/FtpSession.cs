@@ -28,9 +28,11 @@ namespace Welnovo.Connectivity
             client.Config.ValidateAnyCertificate = false;
             // ConnectTimeout becomes whole milliseconds, e.g. 15 s gives 15000.
             client.Config.ConnectTimeout = (int)opts.ConnectTimeout.TotalMilliseconds;
-            await client.Connect(ct);
+            try { await client.Connect(ct); }
+            catch { client.Dispose(); throw; }
             // The client is stored only after Connect succeeds, so IsConnected stays false when
-            // connecting throws.
+            // connecting throws; a client from an earlier connect is released.
+            _client?.Dispose();
             _client = client;
             // Any failure to read the working directory falls back to "/" rather than failing the
             // connect.

@@ -1,3 +1,4 @@
+using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
 
@@ -25,13 +26,20 @@ public sealed class S3Session : IFileTransferSession, IDisposable
         // subdomain.
         var cfg = new AmazonS3Config { ForcePathStyle = true };
         if (!string.IsNullOrEmpty(opts.Host)) cfg.ServiceURL = opts.Host;
+        // Without a custom host the region also picks the endpoint, not only the signing.
+        else if (!string.IsNullOrEmpty(_region)) cfg.RegionEndpoint = RegionEndpoint.GetBySystemName(_region);
         if (!string.IsNullOrEmpty(_region))   cfg.AuthenticationRegion = _region;
         // The SSH username and password serve as the access key and secret; a null password
         // becomes empty.
         var client = new AmazonS3Client(opts.Username, opts.Password ?? string.Empty, cfg);
         // cheap creds+bucket check up front
-        await client.ListObjectsV2Async(
-            new ListObjectsV2Request { BucketName = _bucket, MaxKeys = 1 }, ct);
+        try
+        {
+            await client.ListObjectsV2Async(
+                new ListObjectsV2Request { BucketName = _bucket, MaxKeys = 1 }, ct);
+        }
+        catch { client.Dispose(); throw; }
+        _client?.Dispose();
         _client = client;
     }
 

@@ -30,7 +30,9 @@ public sealed class SshCommandRunner
                 var client = ConnectChain(o, disposables);
                 using var cmd = client.CreateCommand(command);
                 cmd.CommandTimeout = timeout;
-                var stdoutText = cmd.Execute();
+                // The token also stops a command that is already running.
+                cmd.ExecuteAsync(ct).GetAwaiter().GetResult();
+                var stdoutText = cmd.Result;
                 // A missing exit status is reported as -1, so success means the server returned
                 // exactly 0.
                 var exit = cmd.ExitStatus ?? -1;

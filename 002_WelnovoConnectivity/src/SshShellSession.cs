@@ -104,7 +104,8 @@ public sealed class SshShellSession : ITerminalSession
         if (o.KeepAliveSeconds > 0)
             client.KeepAliveInterval = TimeSpan.FromSeconds(o.KeepAliveSeconds);
         client.HostKeyReceived += (_, e) => VerifyHostKey(o, e);
-        client.Connect();
+        try { client.Connect(); }
+        catch { client.Dispose(); throw; }
         return client;
     }
 
@@ -209,9 +210,11 @@ public sealed class SshShellSession : ITerminalSession
             }
             normalEof = true;
         }
-        catch (Exception ex) when (_running)
+        catch (Exception ex)
         {
-            Error?.Invoke(ex);
+            // A read that fails because Dispose closed the shell is not reported, and must not
+            // escape the thread either.
+            if (_running) Error?.Invoke(ex);
         }
         finally
         {
