@@ -41,7 +41,8 @@ internal sealed class DpapiSecretStore : ISecretStore
         }
     }
 
-    private static void SaveAll(Dictionary<string, string> all)
+    /// <summary>False when the file could not be written.</summary>
+    private static bool SaveAll(Dictionary<string, string> all)
     {
         try
         {
@@ -49,10 +50,11 @@ internal sealed class DpapiSecretStore : ISecretStore
             // Only the DPAPI-wrapped base64 values reach disk; the account names are written in
             // clear.
             File.WriteAllText(FilePath, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
+            return true;
         }
         catch
         {
-            // Best-effort: a failed persist degrades to in-memory caching only.
+            return false;
         }
     }
 
@@ -71,10 +73,8 @@ internal sealed class DpapiSecretStore : ISecretStore
             Dictionary<string, string> all = LoadAll();
             // Overwrites any previous value for the same account.
             all[account] = Convert.ToBase64String(wrapped);
-            // SaveAll swallows its own failures, so true here means encryption succeeded, not that
-            // the file was written.
-            SaveAll(all);
-            return true;
+            // True only once the file is written.
+            return SaveAll(all);
         }
         catch
         {
