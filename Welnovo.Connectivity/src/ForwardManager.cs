@@ -46,7 +46,7 @@ namespace Welnovo.Connectivity
             if (idx < 0) return;
             // Removed from the list before stopping, so a failing Stop cannot leave a dead entry
             // behind.
-            var (r, fp) = _active[idx];
+            var (_, fp) = _active[idx];
             _active.RemoveAt(idx);
             StopPort(fp);
         }

@@ -255,11 +255,11 @@ public sealed class RemoteMonitor : IDisposable
         foreach (var (dev, t) in disks) _prevDiskTicks[dev] = t;
 
         // Root's usage wins; without a "/" line the fullest filesystem is shown instead.
-        double disk1 = rootPct >= 0 ? rootPct : busiestPct;
+        double diskPct = rootPct >= 0 ? rootPct : busiestPct;
         // Used and total memory are converted from kB to MB by integer division, so fractions are
         // dropped.
         return new RemoteStats(cpuPct, ramPct, (memTotalKb - memAvailKb) / 1024, memTotalKb / 1024,
-                               disk1, diskLines.ToString().TrimEnd(),
+                               diskPct, diskLines.ToString().TrimEnd(),
                                rxBps, txBps, upSecs, loggedIn, load1, diskUtil);
     }
 

@@ -20,7 +20,7 @@ internal static class SshAgentAuth
         try
         {
             var agent = System.OperatingSystem.IsWindows()
-                ? (SshAgent)new Pageant()
+                ? new Pageant()
                 : new SshAgent();
             // Only identities usable as private key sources are kept; the rest are dropped.
             var keys = agent.RequestIdentities().OfType<IPrivateKeySource>().ToArray();

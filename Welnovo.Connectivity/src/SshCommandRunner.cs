@@ -274,8 +274,8 @@ public sealed class SshCommandRunner
     /// </summary>
     private SshClient ConnectChain(SshConnectionOptions o, List<IDisposable> chain)
     {
-        var (ethost, ePort) = SetupJump(o, chain);
-        var info = BuildConnectionInfo(o, ethost, ePort);
+        var (host, port) = SetupJump(o, chain);
+        var info = BuildConnectionInfo(o, host, port);
         var client = new SshClient(info);
         client.HostKeyReceived += (_, e) => VerifyHostKey(o, e);
         if (o.KeepAliveSeconds > 0)
