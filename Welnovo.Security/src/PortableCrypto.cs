@@ -70,12 +70,12 @@ public static class PortableCrypto
                 throw new InvalidDataException("Soubor není platný Welnovo balíček.");
             }
         }
-        if (data[4] != Version)
+        if (data[Magic.Length] != Version)
         {
-            throw new InvalidDataException($"Nepodporovaná verze balíčku ({data[4]}).");
+            throw new InvalidDataException($"Nepodporovaná verze balíčku ({data[Magic.Length]}).");
         }
         // Offset 5 follows the 4-byte magic and the version byte written by Encrypt.
-        var o = 5;
+        var o = HeaderLen;
         var salt = data[o..(o + SaltBytes)];
         o += SaltBytes;
         var nonce = data[o..(o + NonceBytes)];
